@@ -1,0 +1,72 @@
+# Stand-in for the Exchange Management Shell snap-in Microsoft.Exchange.Management.PowerShell.E2010,
+# which only an Exchange server has. It serves the commands that the two programs' scripts call,
+# with only what they read, from the JSON file named by $env:EXCHANGE_DATA:
+# {"Servers": [...], "Mailboxes": [...]}, each mailbox holding its entries in "AuditLog".
+# It also gives 002's script what its Windows host had: Add-PSSnapin and drive C:.
+
+function Read-ExchangeData
+{
+    Get-Content -Raw $env:EXCHANGE_DATA | ConvertFrom-Json
+}
+
+function Get-ExchangeServer
+{
+    foreach ($server in (Read-ExchangeData).Servers)
+    {
+        $fqdn = $server.Fqdn
+        if ($fqdn -eq $null)
+        {
+            # A server without Fqdn is this machine, under the name that the scripts compare with
+            $fqdn = [System.Net.Dns]::GetHostByName($env:computerName).HostName
+        }
+        [pscustomobject]@{ Name = $server.Name; Fqdn = $fqdn; Guid = $server.Guid }
+    }
+}
+
+function Get-Mailbox
+{
+    param([string]$Identity)
+
+    foreach ($mailbox in (Read-ExchangeData).Mailboxes)
+    {
+        if (!$Identity -or $mailbox.Identity -eq $Identity)
+        {
+            $mailbox | Select-Object Name, Identity, ExchangeGuid, ServerName, AuditAdmin, AuditDelegate, AuditOwner
+        }
+    }
+}
+
+function Search-MailboxAuditLog
+{
+    param([string]$Identity, [switch]$ShowDetails, [datetime]$StartDate)
+
+    $mailbox = (Read-ExchangeData).Mailboxes | Where-Object { $_.Identity -eq $Identity }
+    foreach ($entry in $mailbox.AuditLog)
+    {
+        $lastAccessed = [datetime]$entry.LastAccessed
+        if (!$PSBoundParameters.ContainsKey('StartDate') -or $lastAccessed -ge $StartDate)
+        {
+            $entry | Select-Object @{ Name = 'LastAccessed'; Expression = { $lastAccessed } },
+                Operation, OperationResult, ClientIPAddress, ClientMachineName, ItemSubject,
+                SourceItemSubjectsList, SourceFolderPathNamesList, FolderPathName, DestFolderPathName,
+                LogonUserDisplayName, MailboxResolvedOwnerName, LogonType, ClientProcessName,
+                ClientInfoString, ClientVersion, ExternalAccess
+        }
+    }
+}
+
+# PowerShell 7 has no snap-ins: the snap-in's name is loaded as the module of that name.
+function Add-PSSnapin
+{
+    param([string]$Name)
+
+    Import-Module $Name -Global
+}
+
+# The scripts write under C:\, which this machine lacks: it stands for the folder in $env:SystemDrive.
+if (!(Get-PSDrive C -ErrorAction SilentlyContinue))
+{
+    New-PSDrive -Name C -PSProvider FileSystem -Root $env:SystemDrive -Scope Global | Out-Null
+}
+
+Export-ModuleMember -Function Get-ExchangeServer, Get-Mailbox, Search-MailboxAuditLog, Add-PSSnapin
