@@ -43,13 +43,13 @@ namespace ExchangeAudit.Tests
         {
             DateTime bound = At(1.0);
             DateTime old = At(30.0);
-            Run("001_Exch2013", "Exch2013", Data(
+            Run("001_Exch2013", "Exch2013", Data([.. ThousandOnTheOtherServer(),
                 Mailbox(LocalGuid, "EX01", null, null, null,
                     Entry(bound, "MessageBind", ("ClientMachineName", "WS-7")),
                     Entry(old, "FolderBind"),
                     Entry(At(2.0), "SoftDelete", ("OperationResult", "Failed")),
                     Entry(At(3.0), "MailboxLogin")),
-                Mailbox(RemoteGuid, "EX02", null, null, null, Entry(At(4.0), "Create"))));
+                Mailbox(RemoteGuid, "EX02", null, null, null, Entry(At(4.0), "Create"))]));
 
             Assert.Equal(new[] { RecordName(old, LocalGuid), RecordName(bound, LocalGuid) },
                 Directory.GetFiles(LogFolder).Select(Path.GetFileName).Order());
@@ -63,7 +63,20 @@ namespace ExchangeAudit.Tests
         }
 
         [Fact]
-        public void LaterRunTakesOnlyEntriesFromTheStartOfTheDayTwoDaysBack()
+        public void FirstRunThatFailsWritesNoMarker()
+        {
+            // Without the Exchange snap-in the script stops at its first cmdlet
+            Run("001_Exch2013", "Exch2013", Data(), 1, ("PSModulePath", root));
+
+            Assert.False(File.Exists(Marker));
+        }
+
+        // Saudi Arabia's regional format writes dates day first and in the Hijri calendar, so a
+        // date that goes through text in it reads back wrong on any day
+        [Theory]
+        [InlineData("en_US.UTF-8")]
+        [InlineData("ar_SA.UTF-8")]
+        public void LaterRunTakesOnlyEntriesFromTheStartOfTheDayTwoDaysBack(string culture)
         {
             DateTime recent = At(1.0);
             DateTime recorded = At(1.5);
@@ -73,7 +86,7 @@ namespace ExchangeAudit.Tests
             File.WriteAllText(Path.Combine(LogFolder, RecordName(recorded, LocalGuid)), "earlier record");
 
             Run("001_Exch2013", "Exch2013", Data(Mailbox(LocalGuid, "EX01", null, null, null,
-                Entry(recent, "Update"), Entry(recorded, "Update"), Entry(old, "Update"))));
+                Entry(recent, "Update"), Entry(recorded, "Update"), Entry(old, "Update"))), 0, ("LC_ALL", culture));
 
             Assert.Equal(new[] { RecordName(recorded, LocalGuid), RecordName(recent, LocalGuid) },
                 Directory.GetFiles(LogFolder).Select(Path.GetFileName).Order());
@@ -86,9 +99,9 @@ namespace ExchangeAudit.Tests
             Directory.CreateDirectory(MailboxFolder);
             File.WriteAllText(Path.Combine(MailboxFolder, "stale.mif"), "");
 
-            Run("002_MailboxInfo", "MailboxInfo", Data(
+            Run("002_MailboxInfo", "MailboxInfo", Data([.. ThousandOnTheOtherServer(),
                 Mailbox(LocalGuid, "EX01", new[] { "Update", "Move" }, null, new[] { "HardDelete" }),
-                Mailbox(RemoteGuid, "EX02", new[] { "Update" }, null, null)));
+                Mailbox(RemoteGuid, "EX02", new[] { "Update" }, null, null)]));
 
             Assert.Equal(new[] { ThisServerGuid + ".log", "Mailboxes.dat", LocalGuid + ".mif" },
                 Directory.GetFiles(MailboxFolder).Select(Path.GetFileName).Order(StringComparer.Ordinal));
@@ -98,6 +111,16 @@ namespace ExchangeAudit.Tests
                 + "\r\nMailbox GUID : " + LocalGuid + "\r\nServer Name : EX01\r\nAuditAdmin : Update ; Move ; "
                 + "\r\nAuditDelegate : \r\nAuditOwner : HardDelete ; \r\n",
                 File.ReadAllText(Path.Combine(MailboxFolder, "Mailboxes.dat")));
+        }
+
+        [Fact]
+        public void MailboxInfoWithNoMailboxOnThisServerWritesAnEmptyListInItsFolder()
+        {
+            Run("002_MailboxInfo", "MailboxInfo", Data(Mailbox(RemoteGuid, "EX02", new[] { "Update" }, null, null)));
+
+            Assert.Equal(new[] { ThisServerGuid + ".log", "Mailboxes.dat" },
+                Directory.GetFiles(MailboxFolder).Select(Path.GetFileName).Order(StringComparer.Ordinal));
+            Assert.Equal("", File.ReadAllText(Path.Combine(MailboxFolder, "Mailboxes.dat")));
         }
 
         // Each row: operation, ItemSubject, SourceItemSubjectsList, SourceFolderPathNamesList, and
@@ -182,6 +205,13 @@ namespace ExchangeAudit.Tests
             };
         }
 
+        // Get-Mailbox returns the first 1000 mailboxes unless told otherwise, so these put the
+        // mailboxes after them past that default
+        private static IEnumerable<object> ThousandOnTheOtherServer()
+        {
+            return Enumerable.Repeat(Mailbox(RemoteGuid, "EX02", null, null, null), 1000);
+        }
+
         // This server has no Fqdn in the data, so the stand-in reports this machine's name for it
         private static object Data(params object[] mailboxes)
         {
@@ -197,7 +227,7 @@ namespace ExchangeAudit.Tests
         }
 
         // Starts the program built beside this test project, in the same configuration
-        private void Run(string folder, string program, object data)
+        private void Run(string folder, string program, object data, int exitCode = 0, params (string Name, string Value)[] environment)
         {
             var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
             string repository = output.Parent!.Parent!.Parent!.Parent!.FullName;
@@ -212,9 +242,13 @@ namespace ExchangeAudit.Tests
             start.Environment["EXCHANGE_DATA"] = dataFile;
             start.Environment["windir"] = Windir;
             start.Environment["SystemDrive"] = Path.Combine(root, "C");
+            foreach ((string name, string value) in environment)
+            {
+                start.Environment[name] = value;
+            }
             using Process process = Process.Start(start)!;
             Assert.True(process.WaitForExit(120000));
-            Assert.Equal(0, process.ExitCode);
+            Assert.Equal(exitCode, process.ExitCode);
         }
     }
 }

@@ -32,12 +32,15 @@ namespace Exch2013
             // script if this load succeeds.
             try
             {
-                // A failure reported through snapInException, or thrown here, does not stop the
-                // program. The script then runs without the Exchange cmdlets.
+                // snapInException only carries warnings: the snap-in is loaded all the same. A
+                // failure is thrown, and stops the program, as the script can't run without the
+                // Exchange cmdlets.
                 rspcfg.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.E2010", out snapInException);
             }
             catch (Exception snapInFailException)
             {
+                Console.Error.WriteLine(snapInFailException.ToString());
+                Environment.Exit(1);
             }
 
             //
@@ -50,7 +53,7 @@ namespace Exch2013
             // The script reads only audit entries whose OperationResult is 'Succeeded', and only
             // for mailboxes on the Exchange server whose Fqdn equals this machine's DNS host name.
             // In any mode other than "Full" it searches again from the start of the day two days
-            // back; the -format d step trims the time, so the window opens at midnight. Each file
+            // back; taking .Date trims the time, so the window opens at midnight. Each file
             // is named from the LastAccessed file time plus the mailbox ExchangeGuid, and an
             // existing file is never rewritten. That keeps repeated runs from duplicating records,
             // but two entries for one mailbox with the same LastAccessed tick produce only one
@@ -83,7 +86,7 @@ PROCESS
     
     
    
-    $AllMailboxes = Get-Mailbox | where { $_.ServerName -eq ""$server"" }
+    $AllMailboxes = Get-Mailbox -ResultSize Unlimited | where { $_.ServerName -eq ""$server"" }
     foreach ($Mailbox in $AllMailboxes) 
     {
      
@@ -94,7 +97,7 @@ PROCESS
      if($ColType -ne ""Full"")
      {
         $SearchDate = $SearchDate = (Get-Date).AddDays(-2)
-        $SearchDate = Get-Date ""$SearchDate"" -format d
+        $SearchDate = $SearchDate.Date
         $SearchResults = @(Search-MailboxAuditLog -Identity ""$User"" -Startdate $SearchDate -ShowDetails | where { $_.OperationResult -eq 'Succeeded'})
      }
 
@@ -112,13 +115,13 @@ PROCESS
             $MailboxGuid = $Mailbox.ExchangeGuid
 			$AuditLogFileName = $Result.LastAccessed.ToFileTime().ToString()
             $a = $Result.LastAccessed
-            $LastAccessed = Get-Date ""$a""
+            $LastAccessed = Get-Date $a
             $LastAccessed = $LastAccessed.ToString()
             $AuditLogFileName = $AuditLogFileName + ""(_IXDELOR_SEP_)""+ $MailboxGuid.ToString()
 			$CheckFile = ""$LogPathName\$AuditLogFileName.txt""
 			$FileExists = (Test-Path $CheckFile)
-            $ipT = $Result.ClientIPAddress.ToString()
-            if (($la = $ipT -as [ipaddress]).AddressFamily.ToString() -eq ""InterNetworkV6"")
+            $ipT = [string]$Result.ClientIPAddress
+            if (($la = $ipT -as [ipaddress]).AddressFamily -eq ""InterNetworkV6"")
             {
                 try
                 {
@@ -287,7 +290,7 @@ ni $LogPathName\$AuditLogFileName.txt -type file -value $Message | out-null
                 {
                     $subject = $Result.SourceItemSubjectsList
                 }
-$Message = ""Action Performed by : "" + $Result.LogonUserDisplayName + ""`r`nAction Performed on : "" + $Result.MailboxResolvedOwnerName + ""`r`nAction : SendAs"" + ""`r`nSubject of e-mail : "" + $Result.ItemSubject + ""`r`nLogon Type : "" + $Result.LogonType + ""`r`nTool used : "" + $Result.ClientProcessName + ""`r`nClient Tool Information : "" + $Result.ClientInfoString + ""`r`nVersion : "" + $Result.ClientVersion + ""`r`nExternal Access : "" + $Result.ExternalAccess + ""`r`nExchange Server Name : "" + $FQDN + ""`r`nClient IP Address : "" + $ipT + ""`r`nTime of action : "" + $LastAccessed
+$Message = ""Action Performed by : "" + $Result.LogonUserDisplayName + ""`r`nAction Performed on : "" + $Result.MailboxResolvedOwnerName + ""`r`nAction : SendAs"" + ""`r`nSubject of e-mail : "" + $subject + ""`r`nLogon Type : "" + $Result.LogonType + ""`r`nTool used : "" + $Result.ClientProcessName + ""`r`nClient Tool Information : "" + $Result.ClientInfoString + ""`r`nVersion : "" + $Result.ClientVersion + ""`r`nExternal Access : "" + $Result.ExternalAccess + ""`r`nExchange Server Name : "" + $FQDN + ""`r`nClient IP Address : "" + $ipT + ""`r`nTime of action : "" + $LastAccessed
 
 ni $LogPathName\$AuditLogFileName.txt -type file -value $Message | out-null
 			}
@@ -355,8 +358,8 @@ ni $LogPathName\$AuditLogFileName.txt -type file -value $Message | out-null
             Pipeline testPipeline = rspace.CreatePipeline();
             testPipeline.Commands.Add(testCommand);
 
-            // An error thrown by the script is caught here, so the steps that follow, including
-            // writing the marker, still run.
+            // An error thrown by the script is shown and stops the program before the marker is
+            // written, so a failed first collection is done in full again on the next run.
             try
             {
                 // Records are written to disk by the script while it runs. The returned output is
@@ -365,18 +368,20 @@ ni $LogPathName\$AuditLogFileName.txt -type file -value $Message | out-null
             }
             catch (Exception ex)
             {
-                // The exception text is built but neither stored nor shown.
-                ex.ToString();
+                Console.Error.WriteLine(ex.ToString());
+                Environment.Exit(1);
             }
             // The pipeline is disposed before the runspace closes, so it is released while its
             // runspace is still open.
             testPipeline.Dispose();
             rspace.Close();
 
-            // The marker is written after every invocation, including one that threw. From then on
-            // the mode is "Current" until the file is removed. File.Create also truncates an
-            // existing marker, so its content carries no meaning.
-            File.Create(LogPath);  /*creation of the file to mention first collection, later collection will only have update information*/
+            // The marker is written after every invocation that did not throw. From then on the
+            // mode is "Current" until the file is removed. File.Create also truncates an existing
+            // marker, so its content carries no meaning. The script makes the log folder only
+            // when it finds results, so the marker's folder is made here when missing.
+            Directory.CreateDirectory(Path.GetDirectoryName(LogPath));
+            File.Create(LogPath).Dispose();  /*creation of the file to mention first collection, later collection will only have update information*/
         }
     }
 }

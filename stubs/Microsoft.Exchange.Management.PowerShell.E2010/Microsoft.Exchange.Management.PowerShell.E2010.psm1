@@ -23,17 +23,17 @@ function Get-ExchangeServer
     }
 }
 
+# Like Exchange's, it returns only the first 1000 mailboxes unless -ResultSize is Unlimited.
 function Get-Mailbox
 {
-    param([string]$Identity)
+    param([string]$Identity, [string]$ResultSize = '1000')
 
-    foreach ($mailbox in (Read-ExchangeData).Mailboxes)
+    $mailboxes = (Read-ExchangeData).Mailboxes | Where-Object { !$Identity -or $_.Identity -eq $Identity }
+    if ($ResultSize -ne 'Unlimited')
     {
-        if (!$Identity -or $mailbox.Identity -eq $Identity)
-        {
-            $mailbox | Select-Object Name, Identity, ExchangeGuid, ServerName, AuditAdmin, AuditDelegate, AuditOwner
-        }
+        $mailboxes = $mailboxes | Select-Object -First ([int]$ResultSize)
     }
+    $mailboxes | Select-Object Name, Identity, ExchangeGuid, ServerName, AuditAdmin, AuditDelegate, AuditOwner
 }
 
 function Search-MailboxAuditLog
