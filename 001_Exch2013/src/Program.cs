@@ -315,7 +315,7 @@ ni $LogPathName\$AuditLogFileName.txt -type file -value $Message | out-null
             // The second argument, true, makes the text run as a script block rather than be
             // looked up as a command name. That is what lets the PARAM block receive the
             // parameters added below.
-            Command testCommand = new Command(cmdText, true);
+            Command command = new Command(cmdText, true);
 
             // The log folder lives under the Windows directory. The script creates the folder
             // itself when it is missing and at least one result is found.
@@ -350,13 +350,13 @@ ni $LogPathName\$AuditLogFileName.txt -type file -value $Message | out-null
 
             // Parameter names must match the script's PARAM block exactly. Both parameters are
             // Mandatory, so a missing one stops the script from running.
-            testCommand.Parameters.Add(new CommandParameter("LogPathName", LogPathName));
-            testCommand.Parameters.Add(new CommandParameter("ColType", ColType));
+            command.Parameters.Add(new CommandParameter("LogPathName", LogPathName));
+            command.Parameters.Add(new CommandParameter("ColType", ColType));
 
             // One pipeline carries the whole script, so every mailbox is processed in a single
             // invocation.
-            Pipeline testPipeline = rspace.CreatePipeline();
-            testPipeline.Commands.Add(testCommand);
+            Pipeline pipeline = rspace.CreatePipeline();
+            pipeline.Commands.Add(command);
 
             // An error thrown by the script is shown and stops the program before the marker is
             // written, so a failed first collection is done in full again on the next run.
@@ -364,7 +364,7 @@ ni $LogPathName\$AuditLogFileName.txt -type file -value $Message | out-null
             {
                 // Records are written to disk by the script while it runs. The returned output is
                 // not used.
-                testPipeline.Invoke();
+                pipeline.Invoke();
             }
             catch (Exception ex)
             {
@@ -373,7 +373,7 @@ ni $LogPathName\$AuditLogFileName.txt -type file -value $Message | out-null
             }
             // The pipeline is disposed before the runspace closes, so it is released while its
             // runspace is still open.
-            testPipeline.Dispose();
+            pipeline.Dispose();
             rspace.Close();
 
             // The marker is written after every invocation that did not throw. From then on the
