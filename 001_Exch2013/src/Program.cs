@@ -96,7 +96,7 @@ PROCESS
 	$SearchResults = @(Search-MailboxAuditLog -Identity ""$User"" -ShowDetails | where { $_.OperationResult -eq 'Succeeded'})
      if($ColType -ne ""Full"")
      {
-        $SearchDate = $SearchDate = (Get-Date).AddDays(-2)
+        $SearchDate = (Get-Date).AddDays(-2)
         $SearchDate = $SearchDate.Date
         $SearchResults = @(Search-MailboxAuditLog -Identity ""$User"" -Startdate $SearchDate -ShowDetails | where { $_.OperationResult -eq 'Succeeded'})
      }
@@ -114,22 +114,21 @@ PROCESS
 		{
             $MailboxGuid = $Mailbox.ExchangeGuid
 			$AuditLogFileName = $Result.LastAccessed.ToFileTime().ToString()
-            $a = $Result.LastAccessed
-            $LastAccessed = Get-Date $a
+            $LastAccessed = Get-Date $Result.LastAccessed
             $LastAccessed = $LastAccessed.ToString()
             $AuditLogFileName = $AuditLogFileName + ""(_IXDELOR_SEP_)""+ $MailboxGuid.ToString()
 			$CheckFile = ""$LogPathName\$AuditLogFileName.txt""
 			$FileExists = (Test-Path $CheckFile)
             $ipT = [string]$Result.ClientIPAddress
-            if (($la = $ipT -as [ipaddress]).AddressFamily -eq ""InterNetworkV6"")
+            if (($ipT -as [ipaddress]).AddressFamily -eq ""InterNetworkV6"")
             {
                 try
                 {
                     $hst = [System.Net.Dns]::GetHostEntry($ipT)
-                    $Ips = [System.Net.Dns]::GetHostAddresses($hst.HostName.ToString())
+                    $Ips = [System.Net.Dns]::GetHostAddresses($hst.HostName)
                     foreach ($IPA in $Ips)
                     {
-                        if ($IPA.AddressFamily.ToString() -eq ""InterNetwork"")
+                        if ($IPA.AddressFamily -eq ""InterNetwork"")
                         {
                             $ipT = $IPA.ToString()
                         }
@@ -137,8 +136,7 @@ PROCESS
                 }
                 catch
                 {
-                    [system.exception]
-                        $ipT = $Result.ClientIPAddress.ToString()
+                    $ipT = $Result.ClientIPAddress.ToString()
                 }
             }
 
