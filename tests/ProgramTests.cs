@@ -43,7 +43,7 @@ namespace ExchangeAudit.Tests
         {
             DateTime bound = At(1.0);
             DateTime old = At(30.0);
-            Run("001_Exch2013", "Exch2013", Data([.. ThousandOnTheOtherServer(),
+            Run("Exch2013", Data([.. ThousandOnTheOtherServer(),
                 Mailbox(LocalGuid, "EX01", null, null, null,
                     Entry(bound, "MessageBind", ("ClientMachineName", "WS-7")),
                     Entry(old, "FolderBind"),
@@ -66,7 +66,7 @@ namespace ExchangeAudit.Tests
         public void FirstRunThatFailsWritesNoMarker()
         {
             // Without the Exchange snap-in the script stops at its first cmdlet
-            Run("001_Exch2013", "Exch2013", Data(), 1, ("PSModulePath", root));
+            Run("Exch2013", Data(), 1, ("PSModulePath", root));
 
             Assert.False(File.Exists(Marker));
         }
@@ -85,7 +85,7 @@ namespace ExchangeAudit.Tests
             File.WriteAllText(Marker, "");
             File.WriteAllText(Path.Combine(LogFolder, RecordName(recorded, LocalGuid)), "earlier record");
 
-            Run("001_Exch2013", "Exch2013", Data(Mailbox(LocalGuid, "EX01", null, null, null,
+            Run("Exch2013", Data(Mailbox(LocalGuid, "EX01", null, null, null,
                 Entry(recent, "Update"), Entry(recorded, "Update"), Entry(old, "Update"))), 0, ("LC_ALL", culture));
 
             Assert.Equal(new[] { RecordName(recorded, LocalGuid), RecordName(recent, LocalGuid) },
@@ -99,7 +99,7 @@ namespace ExchangeAudit.Tests
             Directory.CreateDirectory(MailboxFolder);
             File.WriteAllText(Path.Combine(MailboxFolder, "stale.mif"), "");
 
-            Run("002_MailboxInfo", "MailboxInfo", Data([.. ThousandOnTheOtherServer(),
+            Run("MailboxInfo", Data([.. ThousandOnTheOtherServer(),
                 Mailbox(LocalGuid, "EX01", new[] { "Update", "Move" }, null, new[] { "HardDelete" }),
                 Mailbox(RemoteGuid, "EX02", new[] { "Update" }, null, null)]));
 
@@ -116,7 +116,7 @@ namespace ExchangeAudit.Tests
         [Fact]
         public void MailboxInfoWithNoMailboxOnThisServerWritesAnEmptyListInItsFolder()
         {
-            Run("002_MailboxInfo", "MailboxInfo", Data(Mailbox(RemoteGuid, "EX02", new[] { "Update" }, null, null)));
+            Run("MailboxInfo", Data(Mailbox(RemoteGuid, "EX02", new[] { "Update" }, null, null)));
 
             Assert.Equal(new[] { ThisServerGuid + ".log", "Mailboxes.dat" },
                 Directory.GetFiles(MailboxFolder).Select(Path.GetFileName).Order(StringComparer.Ordinal));
@@ -153,7 +153,7 @@ namespace ExchangeAudit.Tests
         {
             // One entry a row, a minute apart, so that each has a record file of its own
             DateTime[] times = Layouts.Select((_, i) => At(1.0).AddMinutes(-i)).ToArray();
-            Run("001_Exch2013", "Exch2013", Data(Mailbox(LocalGuid, "EX01", null, null, null,
+            Run("Exch2013", Data(Mailbox(LocalGuid, "EX01", null, null, null,
                 Layouts.Select((row, i) => Entry(times[i], row.Item1, ("ItemSubject", row.Item2),
                     ("SourceItemSubjectsList", row.Item3), ("SourceFolderPathNamesList", row.Item4))).ToArray())));
 
@@ -227,7 +227,7 @@ namespace ExchangeAudit.Tests
         }
 
         // Starts the program built beside this test project, in the same configuration
-        private void Run(string folder, string program, object data, int exitCode = 0, params (string Name, string Value)[] environment)
+        private void Run(string program, object data, int exitCode = 0, params (string Name, string Value)[] environment)
         {
             var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
             string repository = output.Parent!.Parent!.Parent!.Parent!.FullName;
@@ -237,7 +237,7 @@ namespace ExchangeAudit.Tests
             Directory.CreateDirectory(Path.Combine(root, "C"));
 
             var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet");
-            start.ArgumentList.Add(Path.Combine(repository, folder, "bin", output.Parent.Name, output.Name, program + ".dll"));
+            start.ArgumentList.Add(Path.Combine(repository, program, "bin", output.Parent.Name, output.Name, program + ".dll"));
             start.Environment["PSModulePath"] = Path.Combine(repository, "stubs");
             start.Environment["EXCHANGE_DATA"] = dataFile;
             start.Environment["windir"] = Windir;

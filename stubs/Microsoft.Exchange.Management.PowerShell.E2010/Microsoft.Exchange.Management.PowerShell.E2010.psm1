@@ -2,7 +2,7 @@
 # which only an Exchange server has. It serves the commands that the two programs' scripts call,
 # with only what they read, from the JSON file named by $env:EXCHANGE_DATA:
 # {"Servers": [...], "Mailboxes": [...]}, each mailbox holding its entries in "AuditLog".
-# It also gives 002's script what its Windows host had: Add-PSSnapin and drive C:.
+# It also gives MailboxInfo's script what its Windows host had: Add-PSSnapin and drive C:.
 
 function Read-ExchangeData
 {
